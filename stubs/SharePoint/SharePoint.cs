@@ -45,12 +45,9 @@ namespace Microsoft.SharePoint
             _context = context;
         }
 
-        /// <summary>
-        /// Null while nobody is signed in.
-        /// </summary>
         public SPUser CurrentUser
         {
-            get { return _context.User == null ? null : new SPUser(_context.User.Identity.Name); }
+            get { return new SPUser(_context.User.Identity.Name); }
         }
     }
 
