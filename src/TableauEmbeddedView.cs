@@ -61,25 +61,26 @@ namespace TableauEmbeddedView.TableauEmbeddedView
                 myRequest.ContentType = "application/x-www-form-urlencoded";
                 myRequest.ContentLength = data.Length;
 
-                Stream requestStream = myRequest.GetRequestStream();
-                requestStream.Write(data, 0, data.Length);
-                requestStream.Close();
+                using (Stream requestStream = myRequest.GetRequestStream())
+                {
+                    requestStream.Write(data, 0, data.Length);
+                }
 
-                HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
                 // The response is read as ASCII with the same encoder used for the request. The
                 // whole body is taken as the ticket without trimming.
-                StreamReader reader = new StreamReader(myResponse.GetResponseStream(), encoding);
-                string result = reader.ReadToEnd();
-                reader.Close();
-
-                return result;
+                using (HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse())
+                using (StreamReader reader = new StreamReader(myResponse.GetResponseStream(), encoding))
+                {
+                    string result = reader.ReadToEnd();
+                    return result;
+                }
             } 
             catch (System.Exception e) 
             {
-                // Any failure is reported by returning "-1" with the exception text in errMsg,
+                // Any failure is reported by returning "-1" with the exception's message in errMsg,
                 // never by throwing. This covers an unreachable server and a non-success HTTP
                 // status, since GetResponse throws a WebException for those.
-                errMsg = e.ToString();
+                errMsg = e.Message;
                 return "-1";
             }
         }
@@ -101,9 +102,10 @@ namespace TableauEmbeddedView.TableauEmbeddedView
                 if (_tabtrusted == true)
                 {
                     string errMsg = "";
-                    // Needs a SharePoint request context with a signed-in user. The SharePoint
-                    // login name is sent as the ticket user name.
-                    string user = SPContext.Current.Web.CurrentUser.LoginName;
+                    // Needs a SharePoint request context. The SharePoint login name is sent as the
+                    // ticket user name, and an empty one while nobody is signed in.
+                    SPUser currentUser = SPContext.Current.Web.CurrentUser;
+                    string user = currentUser == null ? "" : currentUser.LoginName;
                     string ticket = GetTableauTicket(_tabserver, user, ref errMsg);
 
                     // A return of "-1" is the sentinel GetTableauTicket gives when an exception
@@ -111,9 +113,9 @@ namespace TableauEmbeddedView.TableauEmbeddedView
                     // one, is treated as a ticket and put into the URL.
                     if (ticket == "-1")
                     {
-                        // The full exception text, including the stack trace, is shown to the page
-                        // viewer in place of the view.
-                        _lbl.Text = "Couldn't embed the Tableau view because an exception occurred: " + errMsg;
+                        // The exception's message, HTML-encoded, is shown to the page viewer in
+                        // place of the view.
+                        _lbl.Text = "Couldn't embed the Tableau view because an exception occurred: " + HttpUtility.HtmlEncode(errMsg);
                         _lbl.RenderControl(writer);
                         return;
                     }
@@ -147,7 +149,11 @@ namespace TableauEmbeddedView.TableauEmbeddedView
                 }
                 else
                 {
-                    viewurl = viewurl + ".png?:size=" + _tabimgw + "," + _tabimgh;
+                    // The image extension goes before the path's query string, if it has one.
+                    if (_tabpath.Contains("?"))
+                        viewurl = viewurl.Insert(viewurl.IndexOf('?'), ".png") + "&:size=" + _tabimgw + "," + _tabimgh;
+                    else
+                        viewurl = viewurl + ".png?:size=" + _tabimgw + "," + _tabimgh;
                 }
                 // The frame was built in CreateChildControls, which has run by render time. Only
                 // src changes from one render to the next.

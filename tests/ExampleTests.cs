@@ -113,6 +113,7 @@ namespace TableauEmbeddedView.TableauEmbeddedView
 
             page = Submit("127.0.0.1:1", "views/Sales/Region", true, true);
             Assert.Contains("Couldn't embed the Tableau view because an exception occurred:", page);
+            Assert.DoesNotContain("GetTableauTicket", page);
             Assert.DoesNotContain("<iframe", page);
         }
     }

@@ -50,6 +50,9 @@ namespace TableauEmbeddedView.TableauEmbeddedView
             view.TabImgW = "400";
             view.TabImgH = "300";
             Assert.Contains("src=\"http://tab/views/Sales/Region.png?:size=400,300\"", view.Render());
+
+            view.TabPath = "views/Sales/Region?Year=2012";
+            Assert.Contains("src=\"http://tab/views/Sales/Region.png?Year=2012&amp;:size=400,300\"", view.Render());
         }
 
         [Fact]
