@@ -26,11 +26,10 @@ namespace TableauEmbeddedView.TableauEmbeddedView
         public override EditorPartCollection CreateEditorParts()
         {
             ArrayList arrayList = new ArrayList();
-            TableauEmbedEditorPart part1 = new TableauEmbedEditorPart();
-            part1.ID = this.ID + "_tableauEmbedEditorPart1";
-            arrayList.Add(part1);
-            EditorPartCollection editorPartCollection = new EditorPartCollection((ICollection)arrayList);
-            return editorPartCollection;
+            TableauEmbedEditorPart editorPart = new TableauEmbedEditorPart();
+            editorPart.ID = this.ID + "_tableauEmbedEditorPart1";
+            arrayList.Add(editorPart);
+            return new EditorPartCollection(arrayList);
         }
 
         /// <summary>
@@ -71,8 +70,7 @@ namespace TableauEmbeddedView.TableauEmbeddedView
                 using (HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse())
                 using (StreamReader reader = new StreamReader(myResponse.GetResponseStream(), encoding))
                 {
-                    string result = reader.ReadToEnd();
-                    return result;
+                    return reader.ReadToEnd();
                 }
             } 
             catch (System.Exception e) 
